@@ -1,0 +1,9 @@
+namespace FrontEnd.Tray;
+
+public class Config
+{
+    public const string ProductVersion = "4.2.2";
+    public const string ProductNameShort = "Implicit for Outlook";
+
+    public const string CompanyShort = "Implicit";
+}
