@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace FrontEnd.UI;
+
+public partial class LicenseWnd : Window
+{
+	public LicenseWnd()
+	{
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace FrontEnd.UI;
+
+public partial class OfficeLoginWnd : Window
+{
+	public OfficeLoginWnd()
+	{
+		InitializeComponent();
+	}
+}

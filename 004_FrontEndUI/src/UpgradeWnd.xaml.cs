@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace FrontEnd.UI;
+
+public partial class UpgradeWnd : Window
+{
+	public UpgradeWnd()
+	{
+		InitializeComponent();
+	}
+}
