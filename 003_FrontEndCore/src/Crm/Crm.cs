@@ -11,39 +11,29 @@ using Serilog;
 namespace FrontEnd.Crm;
 
 /// <summary>
-/// The CRM client: its address and refresh token come from the Outlook add-in (setconfig).
+/// The CRM client: its address and refresh token are those the Outlook add-in last sent (setconfig).
 /// </summary>
 public class Crm
 {
 	private string? _accessToken;
 
-	public Crm(string url, string refreshToken)
+	private Crm()
 	{
-		this.Url = url.TrimEnd('/');
-		this.RefreshToken = refreshToken;
 		this.CrmApi = new CrmApi(this);
 	}
 
-	public string Url { get; }
-	public string RefreshToken { get; }
+	public string? Url => Config.Settings.CrmUrlFromOffice?.TrimEnd('/');
 	public CrmApi CrmApi { get; }
 	public CrmSession? UserSession { get; private set; }
 
-	public static Crm Load()
-	{
-		if (string.IsNullOrEmpty(Config.Settings.CrmUrlFromOffice) || string.IsNullOrEmpty(Config.Settings.CrmRefreshFromOffice))
-		{
-			throw new Exception("The CRM address and sign-in are not set by the Outlook add-in yet.");
-		}
-		return new Crm(Config.Settings.CrmUrlFromOffice, Config.Settings.CrmRefreshFromOffice);
-	}
+	public static Crm Load() => new Crm();
 
 	/// <summary>
 	/// Refresh token to access token, then the user's session.
 	/// </summary>
 	public void Login()
 	{
-		var token = JsonHttp.CallAsync(JsonHttp.Client, HttpMethod.Post, $"{Url}/token", new { grant_type = "refresh_token", refresh_token = RefreshToken }).GetAwaiter().GetResult();
+		var token = JsonHttp.CallAsync(JsonHttp.Client, HttpMethod.Post, $"{Url}/token", new { grant_type = "refresh_token", refresh_token = Config.Settings.CrmRefreshFromOffice }).GetAwaiter().GetResult();
 		_accessToken = (string?)token?["access_token"];
 		this.UserSession = this.CrmApi.Api("session", HttpMethod.Get)!.ToObject<CrmSession>();
 	}
