@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;
-using FrontEnd.Core.Config;
+using static FrontEnd.Core.Config;
 using FrontEnd.Core;
 using FrontEnd.Business;
 using FrontEnd.Core.Http;
@@ -168,7 +168,7 @@ namespace FrontEnd.Tray {
             }
         }
 
-        void OnCreateRule(Rule.RuleAction action) {
+        void OnCreateRule(Business.Rule.RuleAction action) {
             try {
                 // The Rules instance exists only for this call and is not shown in a window.
                 new Rules(_sync.Crm, _sync.Office, null).CreateRule(action);
@@ -221,7 +221,7 @@ namespace FrontEnd.Tray {
             // takes over relaunching after this process exits.
             Process.Start (new ProcessStartInfo (Path.Combine (Path.GetDirectoryName (Application.ExecutablePath), "Ifo.TrayManager.exe"), "restart") { UseShellExecute = true });
 
-            Program.SendExit(false);
+            TrayProgram.SendExit(false);
         }
 
         void OnExit(object sender, EventArgs e) {
@@ -232,7 +232,7 @@ namespace FrontEnd.Tray {
                     return;
                 _sync.StopSync();
             }
-            Program.SendExit(false);
+            TrayProgram.SendExit(false);
         }
 
         private void StartAnimateTrayIcon() {

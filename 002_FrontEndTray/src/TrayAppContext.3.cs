@@ -21,7 +21,7 @@ namespace FrontEnd.Tray
             {
                 try
                 {
-                    object result = await ProcessRemoteCommand(command);
+                    object result = await ioTrayInvoke(command);
                     // The dictionary is shared with the waiting caller, so every write takes its
                     // lock.
                     lock (asyncResults)

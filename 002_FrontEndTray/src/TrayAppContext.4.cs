@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using FrontEnd.Business;
 using FrontEnd.Business.Rule;
 using FrontEnd.Core;
-using FrontEnd.Core.Config;
+using static FrontEnd.Core.Config;
 
 #nullable enable
 

@@ -30,12 +30,12 @@ namespace FrontEnd.Tray
             switch (((string)command?.Command)?.ToLower())
             {
                 case "checkforupgrade":
-                    await License.CheckLicense(true);
+                    await CheckLicense();
                     break;
 
                 case "showoptions":
                     bool saved = false;
-                    System.Windows.Application.Current.Dispatcher.Invoke(() => saved = ShowOptions());
+                    System.Windows.Application.Current.Dispatcher.Invoke(() => saved = ShowOptions(true) == true);
                     return new { result = true, saved = saved };
 
                 case "resetconfig":
@@ -67,7 +67,7 @@ namespace FrontEnd.Tray
                     if (!Settings.IsLicensed)
                         throw new Exception("Unlicensed.");
 
-                    System.Windows.Application.Current.Dispatcher.Invoke(ShowRules);
+                    System.Windows.Application.Current.Dispatcher.Invoke(OpenEmailRulesOrConfigure);
                     return new { result = true };
 
                 case "createrule":
@@ -77,7 +77,7 @@ namespace FrontEnd.Tray
                     if (Settings.EmailRulesDenyUsers)
                         throw new Exception("Your company/group admin has restricted user level rule creation/modification.");
 
-                    System.Windows.Application.Current.Dispatcher.Invoke(CreateRule);
+                    System.Windows.Application.Current.Dispatcher.Invoke(OpenEmailRulesOrConfigure);
                     return new { result = true };
 
                 case "syncnow":
@@ -184,8 +184,8 @@ namespace FrontEnd.Tray
                     }
 
                 case "licensecheck":
-                    System.Windows.Application.Current.Dispatcher.Invoke(SetLicensingStatus);
-                    await License.CheckLicense(false);
+                    System.Windows.Application.Current.Dispatcher.Invoke(OnLicenseWindowClosed);
+                    await CheckLicense();
                     var syncNowItem = _tray?.ContextMenuStrip?.Items?["syncnow"] as ToolStripMenuItem;
                     if (syncNowItem != null)
                         syncNowItem.Enabled = Settings.IsLicensed;
@@ -193,7 +193,7 @@ namespace FrontEnd.Tray
 
                 case "licensedeactivate":
                     if (!Settings.Deactivated)
-                        System.Windows.Application.Current.Dispatcher.Invoke(Licensing.DeactivateUser);
+                        System.Windows.Application.Current.Dispatcher.Invoke(OnDeactivateProduct);
 
                     break;
 
@@ -248,7 +248,7 @@ namespace FrontEnd.Tray
                         if (String.IsNullOrEmpty(Settings.PendingUpgradeVersion) || String.IsNullOrEmpty(Settings.PendingUpgradeDownloadUrl))
                             throw new Exception("Your version Implicit for Outlook is up to date");
 
-                        await System.Windows.Application.Current.Dispatcher.Invoke(_tray.BeginUpgrade);
+                        await System.Windows.Application.Current.Dispatcher.Invoke(() => StartUpgrade(Settings.PendingUpgradeVersion, Settings.PendingUpgradeDownloadUrl));
                         break;
                     }
 

@@ -85,6 +85,10 @@ internal partial class TrayAppContext : ApplicationContext
 			Visible = true,
 		};
 		this._checkUpgradeCancel = new CancellationTokenSource();
+		this._checkUpgradeEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
+		this._checkUpgradeDoneEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
+		this._checkUpgradeThread = new System.Threading.Thread(_checkUpgradeThread_Proc);
+		this._checkUpgradeThread.Start();
 
 		_tray.Click += _tray_Click;
 		_tray.DoubleClick += _tray_DoubleClick;
@@ -169,7 +173,7 @@ internal partial class TrayAppContext : ApplicationContext
 					InvokeOnUI = (action) => wndWelcome.Dispatcher?.Invoke(action),
 				};
 				wndWelcome.DataContext = (object)vmWelcome;
-				vmWelcome.BeforeStart += () => { };
+				vmWelcome.BeforeStart += () => { _ = ShowEulaWindow(wndWelcome) && ShowOfficeLoginWindow(wndWelcome); };
 				if (wndWelcome.ShowDialog() == true)
 				{
 					CheckPreviousProduct();
@@ -202,7 +206,7 @@ internal partial class TrayAppContext : ApplicationContext
 
 			// first run, show info toast message...
 
-			if (!Program.AppArgAutorun) // no notify if autorun
+			if (!TrayProgram.AppArgAutorun) // no notify if autorun
 			{
 				_ = Task.Run(async () =>
 				{
@@ -255,7 +259,7 @@ internal partial class TrayAppContext : ApplicationContext
 	{
 		if (_lastLicCheckTime != null && _lastLicCheckTime.Value.AddMinutes(_licCheckIntervalMins) < DateTime.Now)
 		{
-			if (!await CheckLicense(null))
+			if (!await CheckLicense())
 			{
 				return;
 			}
@@ -455,7 +459,7 @@ internal partial class TrayAppContext : ApplicationContext
 				{
 					foreach (var requestTs in asyncRequests.Keys)
 					{
-						if ((DateTime.Now - new DateTime(Convert.ToInt64(requestTs))).TotalMinutes > 5/*mins*/)
+						if ((DateTime.Now - DateTimeOffset.FromUnixTimeMilliseconds(Convert.ToInt64(requestTs)).LocalDateTime).TotalMinutes > 5/*mins*/)
 						{
 							// expired
 							asyncRequests.Remove(requestTs);
@@ -489,7 +493,9 @@ internal partial class TrayAppContext : ApplicationContext
 									// async request, respond key
 									e = new EventWaitHandle(false, EventResetMode.ManualReset);
 									asyncRequests[requestTs] = e;
-									context.Response.WriteString("application/json", ImplicitCommand.CreateAsyncResult(asyncResults[requestTs]));
+									object command = new StreamReader(context.Request.InputStream).ReadToEnd().DeserializeJson();
+									_ = Task.Run(() => this.RunRemoteCommandAsync(command, requestTs, asyncResults, e));
+									context.Response.WriteString("application/json", ImplicitCommand.CreateAsyncResult(requestTs));
 									return;
 								}
 								else
@@ -538,6 +544,23 @@ internal partial class TrayAppContext : ApplicationContext
 		{
 			Log.Error(e, $"{nameof(TrayAppContext)}:{nameof(_httpServerThread_Proc)}");
 		}
+	}
+
+	private async Task ProcessRemoteCommand(HttpListenerContext context)
+	{
+		object result;
+		try
+		{
+			using var reader = new StreamReader(context.Request.InputStream);
+			object command = (await reader.ReadToEndAsync()).DeserializeJson();
+			result = await this.ioTrayInvoke(command);
+		}
+		catch (Exception ex)
+		{
+			Log.Error(ex, $"{nameof(TrayAppContext)}:{nameof(ProcessRemoteCommand)}");
+			result = new ErrorResult<string>(ex.Message);
+		}
+		context.Response.WriteString("application/json", ImplicitCommand.CreateCommandResponse(result));
 	}
 
 	//
