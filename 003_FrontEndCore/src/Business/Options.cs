@@ -67,7 +67,7 @@ public class Options : ViewModel
 		{
 			return false;
 		}
-		var previous = string.IsNullOrEmpty(Settings.AdminConfigPrev) ? null : JObject.Parse(Settings.AdminConfigPrev);
+		var previous = StoredPublishedConfig();
 		if (!force && (long?)previous?["Timestamp"] >= (long?)config["Timestamp"])
 		{
 			return false;
@@ -87,11 +87,13 @@ public class Options : ViewModel
 	/// </summary>
 	public static void Update365Config(Crm.Crm? crm, Office.Office? office)
 	{
-		var published = string.IsNullOrEmpty(Settings.AdminConfigPrev) ? null : JObject.Parse(Settings.AdminConfigPrev);
+		var published = StoredPublishedConfig();
 		var config = published?["Config365"] as JObject ?? new JObject();
 		config["crmUrl"] = crm?.Url;
 		config["mailDomains"] = Settings.MailDomains;
 		Settings.Config365 = config;
 		Settings.Config365Timestamp = (long?)published?["Timestamp"] ?? 0;
 	}
+
+	private static JObject? StoredPublishedConfig() => string.IsNullOrEmpty(Settings.AdminConfigPrev) ? null : JObject.Parse(Settings.AdminConfigPrev);
 }

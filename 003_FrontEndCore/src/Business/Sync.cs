@@ -140,9 +140,9 @@ public class Sync : ViewModel
 		var recorded = (string?)mail["properties"]?[ArchivedProperty];
 		var done = (recorded == null ? new List<RecordRef>() : JsonConvert.DeserializeObject<List<RecordRef>>(recorded)!)
 			.Concat(archived ?? []).DistinctBy(r => (r.Module, r.Id)).ToList();
+		var name = subject ?? (string?)mail["subject"];
 		foreach (var record in (related ?? []).Where(r => !done.Any(d => d.Module == r.Module && d.Id == r.Id)))
 		{
-			var name = subject ?? (string?)mail["subject"];
 			if (archiveAsDoc == true)
 			{
 				this.Crm.CrmApi.Api("Documents", HttpMethod.Post, null, new { parent_type = record.Module, parent_id = record.Id, name = $"{name}.txt", content = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes((string?)mail["body"] ?? "")) });
