@@ -215,7 +215,7 @@ namespace FrontEnd.Tray {
         void RestartApp() {
             // Sync is stopped before the helper starts, so the restarted instance does not overlap
             // a running sync.
-            _sync.StopSync();
+            _sync?.StopSync();
 
             // The helper executable is expected next to this executable. It receives "restart" and
             // takes over relaunching after this process exits.
