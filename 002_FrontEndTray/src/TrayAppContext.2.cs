@@ -251,8 +251,10 @@ namespace FrontEnd.Tray {
             try {
                 if (_trayAniThread != null) {
                     _trayAniThreadStop = true;
-                    // The animation thread is not joined. It sees the stop flag within about one
-                    // 100 ms sleep and ends on its own.
+                    // The animation thread is joined: it sees the stop flag within about one
+                    // 100 ms sleep, so no last frame overwrites the restored icon and a quick
+                    // restart does not leave two threads running.
+                    _trayAniThread.Join();
                     _trayAniThread = null;
                     UpdateTrayIcon();
                 }
@@ -295,17 +297,17 @@ namespace FrontEnd.Tray {
         /// </summary>
         private Icon AddIconOverlay(Icon originalIcon, Bitmap overlay) {
 
-            Image sourceimage = originalIcon.ToBitmap();
+            using Image sourceimage = originalIcon.ToBitmap();
             Image overlayimage = overlay;
-            Bitmap finalimage = new Bitmap(16, 16);
-            Graphics gg = Graphics.FromImage(finalimage);
+            using Bitmap finalimage = new Bitmap(16, 16);
+            using Graphics gg = Graphics.FromImage(finalimage);
             gg.DrawImage(sourceimage, 0, 0, 16, 16);
-            GraphicsPath bordershape = new GraphicsPath();
+            using GraphicsPath bordershape = new GraphicsPath();
             bordershape.AddEllipse(5, 5, 12, 12);
             bordershape.CloseFigure();
             // The clip limits the clear and the overlay to the ellipse, so the base image stays
             // visible outside it.
-            gg.SetClip(new Region(bordershape), CombineMode.Replace);
+            gg.SetClip(bordershape, CombineMode.Replace);
             gg.Clear(Color.Transparent);
             // The 10x10 overlay drawn at (6,6) sits inside the 12-pixel circle, leaving a
             // transparent ring about 1 pixel wide around the badge.

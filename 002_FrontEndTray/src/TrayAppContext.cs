@@ -456,6 +456,7 @@ internal partial class TrayAppContext : ApplicationContext
 
 				// remove expired requests
 				lock (asyncRequests)
+				lock (asyncResults)
 				{
 					foreach (var requestTs in asyncRequests.Keys)
 					{
@@ -508,6 +509,7 @@ internal partial class TrayAppContext : ApplicationContext
 							// wait for results
 							var signaled = e.WaitOne(TimeSpan.FromSeconds(15)); // 15s timeout
 							lock (asyncRequests)
+							lock (asyncResults)
 							{
 								if (signaled)
 								{
