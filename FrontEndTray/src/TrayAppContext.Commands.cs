@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
-using System.Windows.Threading;
 using System.Threading.Tasks;
 using Serilog;
 using Serilog.Events;

@@ -1,17 +1,12 @@
 using FrontEnd.Business;
 using FrontEnd.Core;
-using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Runtime;
-using System.Runtime.ConstrainedExecution;
 using System.Threading.Tasks;
 using System.Web;
-using System.Windows;
 using System.Windows.Forms;
 using static FrontEnd.Core.Config;
 

@@ -5,31 +5,16 @@ using System.Threading;
 using static FrontEnd.Core.Config;
 using FrontEnd.Core;
 using FrontEnd.Business;
-using FrontEnd.Core.Http;
-using FrontEnd.Crm;
-using FrontEnd.Office;
 using FrontEnd.UI;
 using Serilog;
 using System.Drawing.Drawing2D;
-using Newtonsoft.Json;
 using System.IO;
 using Application = System.Windows.Forms.Application;
-using Newtonsoft.Json.Linq;
-using System.Security.AccessControl;
-using System.Security.Permissions;
-using System.Windows;
 using Color = System.Drawing.Color;
-using Point = System.Drawing.Point;
-using RegistryKey = Microsoft.Win32.RegistryKey;
 using Icon = System.Drawing.Icon;
 using Image = System.Drawing.Image;
 using System.Diagnostics;
-using System.Windows.Interop;
-using System.Runtime.InteropServices.JavaScript;
 using System.Windows.Forms.Integration;
-using System.Runtime.CompilerServices;
-using IWin32Window = System.Windows.Forms.IWin32Window;
-using FrontEnd.Core.Logging;
 
 namespace FrontEnd.Tray {
     internal partial class TrayAppContext : ApplicationContext {
