@@ -130,7 +130,7 @@ partial class TrayAppContext : ApplicationContext
     {
         HideLicenseWindow();
 
-        new License(_crm, _office, (Action?)null, RestartApp)
+        new License(_crm, _office, null, RestartApp)
         {
             InvokeOnUI = action => System.Windows.Application.Current.Dispatcher?.Invoke(action)
         }.DeactivateProductCommand.Execute(null);

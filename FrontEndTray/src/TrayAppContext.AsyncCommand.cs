@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace FrontEnd.Tray
 {
     /// <summary>
-    /// Contexto da aplicação da bandeja do sistema.
+    /// The system tray application context.
     /// </summary>
     internal partial class TrayAppContext : ApplicationContext
     {

@@ -47,7 +47,7 @@ namespace FrontEnd.Tray
                 case "showrunning":
                     Task.Run(async () =>
                     {
-                        await System.Windows.Application.Current.Dispatcher.InvokeAsync(new Action(() =>
+                        await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                         {
                             TrayNotificationWnd wnd = new TrayNotificationWnd(5);
                             wnd.Message =
@@ -57,7 +57,7 @@ namespace FrontEnd.Tray
                             wnd.Image = "Info";
                             ElementHost.EnableModelessKeyboardInterop(wnd);
                             wnd.Show();
-                        }));
+                        });
                     }, _exitToken);
 
                     break;
@@ -273,7 +273,7 @@ namespace FrontEnd.Tray
                     return new
                     {
                         result = true,
-                        appVer = "4.0.14",
+                        appVer = Globals.APPVER,
                         upgradeVer = (!Settings.UpgradesDontNotifyUsers ? Settings.PendingUpgradeVersion : null),
                         isLicensed = Settings.IsLicensed,
                         licenseError = Settings.LicenseError,

@@ -168,7 +168,7 @@ namespace FrontEnd.Tray
 
                 if ( (bool?)command?.Wait == true )
                 {
-                    var saved = ShowOptions((bool?)command?.Wait ?? false, (string?)command?.Tab);
+                    ShowOptions((bool?)command?.Wait ?? false, (string?)command?.Tab);
                 }
             }
             else
@@ -178,7 +178,7 @@ namespace FrontEnd.Tray
                 using (var httpClient = new HttpClient())
                 {
                     httpClient.DefaultRequestHeaders.Add("User-Agent", $"FrontEnd.Outlook/{Globals.APPVER}");
-                    httpClient.DefaultRequestHeaders.Add("Accept", $"text/js");
+                    httpClient.DefaultRequestHeaders.Add("Accept", "text/js");
 
                     //we will authenticate as a service
                     var licenseRegionId = Settings.LicenseRegionId;

@@ -34,7 +34,7 @@ namespace FrontEnd.Tray {
 
                     // Clearing the field means the next Sync Now builds a fresh window instead of
                     // reusing a closed one.
-                    _syncWnd.Closed += (s, @as) => { _sync.InvokeOnUI = null; _syncWnd = null; UpdateTrayIcon(); };
+                    _syncWnd.Closed += (s, es) => { _sync.InvokeOnUI = null; _syncWnd = null; UpdateTrayIcon(); };
                     // A WPF window shown modelessly from a Windows Forms message loop needs this
                     // interop to receive keyboard input.
                     ElementHost.EnableModelessKeyboardInterop(_syncWnd);
@@ -283,21 +283,20 @@ namespace FrontEnd.Tray {
         private Icon AddIconOverlay(Icon originalIcon, Bitmap overlay) {
 
             using Image sourceimage = originalIcon.ToBitmap();
-            Image overlayimage = overlay;
             using Bitmap finalimage = new Bitmap(16, 16);
-            using Graphics gg = Graphics.FromImage(finalimage);
-            gg.DrawImage(sourceimage, 0, 0, 16, 16);
+            using Graphics graphics = Graphics.FromImage(finalimage);
+            graphics.DrawImage(sourceimage, 0, 0, 16, 16);
             using GraphicsPath bordershape = new GraphicsPath();
             bordershape.AddEllipse(5, 5, 12, 12);
             bordershape.CloseFigure();
             // The clip limits the clear and the overlay to the ellipse, so the base image stays
             // visible outside it.
-            gg.SetClip(bordershape, CombineMode.Replace);
-            gg.Clear(Color.Transparent);
+            graphics.SetClip(bordershape, CombineMode.Replace);
+            graphics.Clear(Color.Transparent);
             // The 10x10 overlay drawn at (6,6) sits inside the 12-pixel circle, leaving a
             // transparent ring about 1 pixel wide around the badge.
-            gg.DrawImage(overlayimage, 6, 6, 10, 10);
-            gg.Save();
+            graphics.DrawImage(overlay, 6, 6, 10, 10);
+            graphics.Save();
 
             // The icon wraps a native HICON taken from the bitmap.
             return Icon.FromHandle(finalimage.GetHicon());

@@ -144,7 +144,7 @@ internal partial class TrayAppContext : ApplicationContext
 			{
 				// clear any updates check results if already updated
 				if (!string.IsNullOrEmpty(Config.Settings.PendingUpgradeVersion)
-					&& new Version(Config.Settings.PendingUpgradeVersion) <= new Version("4.0.14"))
+					&& new Version(Config.Settings.PendingUpgradeVersion) <= new Version(Globals.APPVER))
 				{
 					Config.Settings.PendingUpgradeVersion = null;
 					Config.Settings.PendingUpgradeDownloadUrl = null;
@@ -172,7 +172,7 @@ internal partial class TrayAppContext : ApplicationContext
 				{
 					InvokeOnUI = (action) => wndWelcome.Dispatcher?.Invoke(action),
 				};
-				wndWelcome.DataContext = (object)vmWelcome;
+				wndWelcome.DataContext = vmWelcome;
 				vmWelcome.BeforeStart += () => { _ = ShowEulaWindow(wndWelcome) && ShowOfficeLoginWindow(wndWelcome); };
 				if (wndWelcome.ShowDialog() == true)
 				{
@@ -304,9 +304,9 @@ internal partial class TrayAppContext : ApplicationContext
 			return;
 		}
 
-		var minsFromEmailArchive = DateTime.Now - _lastEmailArchiveTime;
+		var timeFromEmailArchive = DateTime.Now - _lastEmailArchiveTime;
 		var archiveRunInterval = TimeSpan.FromMinutes(Config.Settings.SyncIntervalEmailsMins);
-		if (minsFromEmailArchive > archiveRunInterval)
+		if (timeFromEmailArchive > archiveRunInterval)
 		{
 			// do NOT use _lastEmailArchiveTime below!!! as it will cause race conditions!!!! since it can be re-inited as part of sync work
 			try
@@ -365,7 +365,7 @@ internal partial class TrayAppContext : ApplicationContext
 			string output = process!.StandardOutput.ReadToEnd();
 			process.WaitForExit();
 
-			return output.Contains($"0.0.0.0:{8098}");
+			return output.Contains("0.0.0.0:8098");
 		}
 		catch
 		{
@@ -425,8 +425,8 @@ internal partial class TrayAppContext : ApplicationContext
 
 			if (this._httpListener.Prefixes.Count == 0)
 			{
-				this._httpListener.Prefixes.Add($"http://localhost:{8099}/");
-				this._httpListener.Prefixes.Add($"https://localhost:{8098}/");
+				this._httpListener.Prefixes.Add("http://localhost:8099/");
+				this._httpListener.Prefixes.Add("https://localhost:8098/");
 			}
 		}
 		catch (Exception e)
@@ -647,7 +647,7 @@ internal partial class TrayAppContext : ApplicationContext
 				throw new Exception("Empty ProductUpdateUrl");
 			}
 
-			var respData = await DownloadFileAsync($"{url}?t={Config.Settings.LicenseCustomerId}&u={Config.Settings.LicenseUserId}&p=14&v=4.0.14", this._checkUpgradeCancel.Token);
+			var respData = await DownloadFileAsync($"{url}?t={Config.Settings.LicenseCustomerId}&u={Config.Settings.LicenseUserId}&p=14&v={Globals.APPVER}", this._checkUpgradeCancel.Token);
 			if ((respData == null) || respData.Length == 0)
 			{
 				throw new Exception("No version update");
@@ -668,11 +668,10 @@ internal partial class TrayAppContext : ApplicationContext
 			}
 
 			// compare downloaded version with looged in client version
-			var currentVersion = new Version("4.0.14");
+			var currentVersion = new Version(Globals.APPVER);
 			Log.Information($"{nameof(TrayAppContext)}:{nameof(CheckForUpgrade)} - Current version: '{currentVersion}'; Server Version: '{newVersion}'; Download URL: '{downloadUrl}'");
 
-			Version serverVersion = new Version();
-			if (!Version.TryParse(newVersion, out serverVersion))
+			if (!Version.TryParse(newVersion, out var serverVersion))
 			{
 				throw new Exception("Invalid new version received.");
 			}
@@ -749,7 +748,7 @@ internal partial class TrayAppContext : ApplicationContext
 
 	private async Task StartUpgrade(string newVersion, string downloadUrl)
 	{
-		Log.Information("TrayAppContext:StartUpgarde - show upgrade dialog.");
+		Log.Information("TrayAppContext:StartUpgrade - show upgrade dialog.");
 
 		var vm = new Business.Upgrade(newVersion, downloadUrl, this._checkUpgradeCancel);
 		var wnd = new UI.UpgradeWnd()
@@ -767,7 +766,7 @@ internal partial class TrayAppContext : ApplicationContext
 		wnd.Hide();
 
 		// run setup should automatically shut down this server app
-		Log.Information("TrayAppContext:StartUpgarde - upgrade file downloaded. executing...");
+		Log.Information("TrayAppContext:StartUpgrade - upgrade file downloaded. executing...");
 		System.Diagnostics.Process.Start(setupPath);
 	}
 
@@ -776,10 +775,10 @@ internal partial class TrayAppContext : ApplicationContext
 	{
 		using (var client = new System.Net.Http.HttpClient())
 		{
-			using var task = await client.GetAsync(url, cancellationToken);
-			if ((!cancellationToken.IsCancellationRequested) && task.IsSuccessStatusCode)
+			using var response = await client.GetAsync(url, cancellationToken);
+			if ((!cancellationToken.IsCancellationRequested) && response.IsSuccessStatusCode)
 			{
-				return await task.Content.ReadAsByteArrayAsync(cancellationToken);
+				return await response.Content.ReadAsByteArrayAsync(cancellationToken);
 			}
 		}
 		return null;
